@@ -1,0 +1,9 @@
+namespace QuickDock.Core.Enums;
+
+public enum BackgroundStyle
+{
+    AcrylicBlur,
+    Solid,
+    Mica,
+    Transparent
+}

@@ -1,0 +1,8 @@
+namespace QuickDock.Core.Enums;
+
+public enum DialogSeverity
+{
+    Info,
+    Warning,
+    Danger
+}

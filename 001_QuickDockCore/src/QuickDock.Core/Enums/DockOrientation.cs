@@ -1,0 +1,9 @@
+namespace QuickDock.Core.Enums;
+
+public enum DockOrientation
+{
+    Horizontal,
+    Vertical,
+    SquareGrid,
+    DynamicGrid
+}

@@ -1,0 +1,12 @@
+namespace QuickDock.Core.Enums;
+
+public enum ShortcutType
+{
+    Executable,
+    File,
+    Link,
+    Folder,
+    Url,
+    Command,
+    Group
+}

@@ -1,0 +1,3 @@
+namespace QuickDock.Core.Events;
+
+public sealed record ShortcutsModifiedEvent(string? Reason = null);

@@ -1,0 +1,6 @@
+namespace QuickDock.Core.Interfaces;
+
+public interface IShortcutResolver
+{
+    ResolvedShortcut Resolve(string path);
+}

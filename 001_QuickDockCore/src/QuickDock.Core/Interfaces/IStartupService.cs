@@ -1,0 +1,7 @@
+namespace QuickDock.Core.Interfaces;
+
+public interface IStartupService
+{
+    bool IsStartupEnabled();
+    void SetStartup(bool enable, bool startMinimized = false);
+}

@@ -1,0 +1,13 @@
+namespace QuickDock.Core.Models;
+
+public record HotkeySettings
+{
+    /// <summary>Whether the global popup hotkey is active.</summary>
+    public bool IsEnabled { get; init; } = true;
+
+    /// <summary>Modifier key names, e.g. "Control", "Shift", "Alt", "Win".</summary>
+    public List<string> Modifiers { get; init; } = ["Control", "Alt"];
+
+    /// <summary>Key name, e.g. "Space", "Q", "F12".</summary>
+    public string Key { get; init; } = "Space";
+}
