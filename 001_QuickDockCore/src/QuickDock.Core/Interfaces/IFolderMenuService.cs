@@ -26,7 +26,7 @@ public interface IFolderMenuService
     Task SetDefaultFolderPathAsync(string? folderPath, CancellationToken cancellationToken = default);
     Task<bool> SetFolderColorAsync(Guid id, string? colorHex, CancellationToken cancellationToken = default);
     Task<IReadOnlyList<FolderGroup>> GetFolderGroupsAsync(CancellationToken cancellationToken = default);
-    Task<FolderGroup> CreateFolderGroupAsync(string name, string? colorHex = null, CancellationToken cancellationToken = default);
+    Task<FolderGroup?> CreateFolderGroupAsync(string name, string? colorHex = null, CancellationToken cancellationToken = default);
     Task<bool> RenameFolderGroupAsync(Guid id, string newName, CancellationToken cancellationToken = default);
     Task<bool> SetFolderGroupColorAsync(Guid id, string? colorHex, CancellationToken cancellationToken = default);
     Task<bool> DeleteFolderGroupAsync(Guid id, CancellationToken cancellationToken = default);

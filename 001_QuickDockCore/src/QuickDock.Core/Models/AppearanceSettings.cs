@@ -1,3 +1,5 @@
+using QuickDock.Core.Enums;
+
 namespace QuickDock.Core.Models;
 
 /// <summary>
@@ -11,13 +13,24 @@ public record AppearanceSettings
     /// <summary>Margin between items in pixels.</summary>
     public int ItemMargin { get; init; } = 4;
 
-}
+    /// <summary>Color theme (dark, light or follow Windows).</summary>
+    public DockTheme Theme { get; init; } = DockTheme.WindowsDefault;
 
-/// <summary>
-/// Global hotkey configuration stored in dock.json.
-/// </summary>
-public record HotkeySettings
-{
-    /// <summary>Global hotkey to toggle show/hide. null = use default.</summary>
-    public string? ToggleShowHide { get; init; }
+    /// <summary>Background material of the dock bar.</summary>
+    public BackgroundStyle BackgroundStyle { get; init; } = BackgroundStyle.Solid;
+
+    /// <summary>Opacity of the dock background (0-1).</summary>
+    public double Opacity { get; init; } = 0.90;
+
+    /// <summary>Icon size of the dock items.</summary>
+    public IconSizeOption IconSize { get; init; } = IconSizeOption.Medium;
+
+    /// <summary>Spacing between dock icons in pixels.</summary>
+    public double IconSpacing { get; init; } = 8;
+
+    /// <summary>Corner radius of the dock bar in pixels.</summary>
+    public double CornerRadius { get; init; } = 12;
+
+    /// <summary>Accent color as hex string.</summary>
+    public string AccentColorHex { get; init; } = "#0078D4";
 }

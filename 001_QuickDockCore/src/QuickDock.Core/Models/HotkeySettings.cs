@@ -1,7 +1,13 @@
 namespace QuickDock.Core.Models;
 
+/// <summary>
+/// Global hotkey configuration stored in dock.json.
+/// </summary>
 public record HotkeySettings
 {
+    /// <summary>Global hotkey to toggle show/hide. null = use default.</summary>
+    public string? ToggleShowHide { get; init; }
+
     /// <summary>Whether the global popup hotkey is active.</summary>
     public bool IsEnabled { get; init; } = true;
 

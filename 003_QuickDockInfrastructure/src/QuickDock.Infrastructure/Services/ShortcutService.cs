@@ -279,6 +279,8 @@ public class ShortcutService : IShortcutService
                 }
             }
 
+            _shortcuts.Sort((a, b) => a.Order.CompareTo(b.Order));
+
             await SaveDocumentAsync(cancellationToken);
             NotifyShortcutsChanged();
         }
@@ -641,7 +643,7 @@ public class ShortcutService : IShortcutService
             return Task.FromResult(Directory.Exists(path));
         }
 
-        if (item.Type == ShortcutType.CustomCommand)
+        if (item.Type == ShortcutType.Command)
         {
             return Task.FromResult(!string.IsNullOrWhiteSpace(path));
         }
@@ -672,7 +674,7 @@ public class ShortcutService : IShortcutService
         string extension = Path.GetExtension(expanded).ToLowerInvariant();
         return extension switch
         {
-            ".lnk" => ShortcutType.ShellLink,
+            ".lnk" => ShortcutType.Link,
             ".exe" or ".bat" or ".cmd" or ".ps1" or ".msc" => ShortcutType.Executable,
             _ => ShortcutType.Executable,
         };
@@ -833,7 +835,7 @@ public class ShortcutService : IShortcutService
                 Id = Guid.NewGuid(),
                 Title = "Terminal",
                 TargetPath = "cmd.exe",
-                Type = ShortcutType.CustomCommand,
+                Type = ShortcutType.Command,
                 Order = 3,
             },
         };
