@@ -44,6 +44,7 @@ public partial class App : Application
         ConfigureServices(services);
         _serviceProvider = services.BuildServiceProvider();
         StartTheme(_serviceProvider);
+        StartWithWindows(_serviceProvider);
 
         var mainWindow = _serviceProvider.GetRequiredService<DockWindow>();
         MainWindow = mainWindow;
@@ -66,6 +67,17 @@ public partial class App : Application
 
         provider.GetRequiredService<ThemeManager>().Start(appearance);
     }
+
+    private static void StartWithWindows(IServiceProvider provider)
+    {
+        var settings = provider.GetRequiredService<ISettingsService>();
+        var startup = provider.GetRequiredService<IStartupService>();
+        ApplyStartup(startup, settings.CurrentConfiguration);
+        settings.SettingsUpdated += (_, e) => ApplyStartup(startup, e.Configuration);
+    }
+
+    private static void ApplyStartup(IStartupService startup, DockConfiguration configuration)
+        => startup.SetStartup(configuration.General.StartWithWindows, configuration.General.StartMinimizedToTray);
 
     private static void ConfigureServices(IServiceCollection services)
     {
@@ -95,6 +107,7 @@ public partial class App : Application
         services.AddSingleton<ThemeManager>();
 
         services.AddSingleton<IMonitorService, MonitorService>();
+        services.AddSingleton<IStartupService, StartupService>();
 
         services.AddTransient<DockViewModel>();
         services.AddTransient<SettingsViewModel>();

@@ -16,12 +16,12 @@ public sealed class EnumToDisplayNameConverter : IValueConverter
             {
                 DockTheme.Dark => "Escuro",
                 DockTheme.Light => "Claro",
-                DockTheme.UseSystem => "Seguir o Windows",
+                DockTheme.WindowsDefault => "Seguir o Windows",
                 _ => theme.ToString(),
             },
             BackgroundStyle style => style switch
             {
-                BackgroundStyle.Acrylic => "Acrílico",
+                BackgroundStyle.AcrylicBlur => "Acrílico",
                 BackgroundStyle.Solid => "Sólido",
                 BackgroundStyle.Mica => "Mica",
                 BackgroundStyle.Transparent => "Transparente",
@@ -32,8 +32,8 @@ public sealed class EnumToDisplayNameConverter : IValueConverter
             {
                 DockOrientation.Horizontal => "Horizontal",
                 DockOrientation.Vertical => "Vertical",
-                DockOrientation.GridSquare => "Grade quadrada",
-                DockOrientation.GridDynamic => "Grade dinâmica",
+                DockOrientation.SquareGrid => "Grade quadrada",
+                DockOrientation.DynamicGrid => "Grade dinâmica",
                 _ => orientation.ToString(),
             },
             string text => text switch

@@ -14,10 +14,10 @@ public class IconSizeToDoubleConverter : IValueConverter
         {
             return size switch
             {
-                IconSizeOption.Size24 => 24.0,
-                IconSizeOption.Size32 => 32.0,
-                IconSizeOption.Size48 => 48.0,
-                IconSizeOption.Size64 => 64.0,
+                IconSizeOption.Small => 24.0,
+                IconSizeOption.Medium => 32.0,
+                IconSizeOption.Large => 48.0,
+                IconSizeOption.ExtraLarge => 64.0,
                 _ => 32.0,
             };
         }
@@ -30,12 +30,12 @@ public class IconSizeToDoubleConverter : IValueConverter
         {
             return d switch
             {
-                <= 28 => IconSizeOption.Size24,
-                <= 40 => IconSizeOption.Size32,
-                <= 56 => IconSizeOption.Size48,
-                _ => IconSizeOption.Size64,
+                <= 28 => IconSizeOption.Small,
+                <= 40 => IconSizeOption.Medium,
+                <= 56 => IconSizeOption.Large,
+                _ => IconSizeOption.ExtraLarge,
             };
         }
-        return IconSizeOption.Size32;
+        return IconSizeOption.Medium;
     }
 }

@@ -18,7 +18,7 @@ public sealed class WpfDialogService : IDialogService
         => Show(title, message, confirmText, cancelText, severity);
 
     public void ShowError(string title, string message)
-        => Show(title, message, "OK", null, DialogSeverity.Error);
+        => Show(title, message, "OK", null, DialogSeverity.Danger);
 
     public void ShowInfo(string title, string message)
         => Show(title, message, "OK", null, DialogSeverity.Info);

@@ -143,7 +143,7 @@ public partial class DockViewModel : FolderOrganizationViewModelBase
     private DockOrientation _orientation = DockOrientation.Horizontal;
 
     [ObservableProperty]
-    private DockTheme _theme = DockTheme.System;
+    private DockTheme _theme = DockTheme.WindowsDefault;
 
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(BackgroundOpacity))]

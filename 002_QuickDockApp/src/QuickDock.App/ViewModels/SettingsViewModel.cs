@@ -425,7 +425,7 @@ public partial class SettingsViewModel : FolderOrganizationViewModelBase
                             : Path.GetDirectoryName(resolved.TargetPath) ?? string.Empty,
                         IconPath = resolved.IconPath,
                         CustomIconIndex = resolved.IconIndex,
-                        Type = resolved.IsDirectory ? ShortcutType.Folder : ShortcutType.Application,
+                        Type = resolved.IsDirectory ? ShortcutType.Folder : ShortcutType.Executable,
                         Order = Shortcuts.Count,
                         DateAddedUtc = DateTime.UtcNow
                     };
@@ -446,7 +446,7 @@ public partial class SettingsViewModel : FolderOrganizationViewModelBase
                 Title = defaultTitle,
                 TargetPath = selectedPath,
                 WorkingDirectory = Path.GetDirectoryName(selectedPath) ?? string.Empty,
-                Type = ShortcutType.Application,
+                Type = ShortcutType.Executable,
                 Order = Shortcuts.Count,
                 DateAddedUtc = DateTime.UtcNow
             };

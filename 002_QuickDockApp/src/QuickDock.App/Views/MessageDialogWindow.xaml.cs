@@ -45,18 +45,18 @@ public partial class MessageDialogWindow : Window
         var brushKey = severity switch
         {
             DialogSeverity.Warning => "QD.Brush.Warning",
-            DialogSeverity.Error => "QD.Brush.Error",
+            DialogSeverity.Danger => "QD.Brush.Error",
             _ => "QD.Brush.Accent"
         };
         SeverityIcon.Fill = (Brush)FindResource(brushKey);
         SeverityIcon.Data = Geometry.Parse(severity switch
         {
             DialogSeverity.Warning => WarningIcon,
-            DialogSeverity.Error => ErrorIcon,
+            DialogSeverity.Danger => ErrorIcon,
             _ => InfoIcon
         });
 
-        if (severity == DialogSeverity.Error && hasCancel)
+        if (severity == DialogSeverity.Danger && hasCancel)
         {
             ConfirmButton.Style = (Style)FindResource("MessageDialog.DangerButton");
         }
