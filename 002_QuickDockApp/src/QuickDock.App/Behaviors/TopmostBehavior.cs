@@ -23,6 +23,12 @@ public sealed class TopmostBehavior : IDisposable
         _window.SourceInitialized += OnSourceInitialized;
         _window.IsVisibleChanged += OnIsVisibleChanged;
         _window.Closed += OnClosed;
+
+        // Criado depois que a janela já tem handle: SourceInitialized não dispara de novo.
+        if (new WindowInteropHelper(_window).Handle != nint.Zero)
+        {
+            OnSourceInitialized(_window, EventArgs.Empty);
+        }
     }
 
     /// <summary>

@@ -317,7 +317,7 @@ public partial class DockViewModel : FolderOrganizationViewModelBase
         if (_trayService != null)
         {
             _trayService.ShowRequested += (s, e) => ShowDock();
-            _trayService.HideRequested += (s, e) => CloseOrMinimize();
+            _trayService.HideRequested += (s, e) => HideToTray();
             _trayService.SummonRequested += (s, e) => SummonDockAsync();
             _trayService.ExitRequested += (s, e) => ExitApplication();
         }

@@ -520,11 +520,19 @@ public partial class SettingsViewModel : FolderOrganizationViewModelBase
     protected override void ReportStatus(string message) =>
         SetStatus(message ?? string.Empty, isError: !string.IsNullOrEmpty(message));
 
+    // FavoriteFolders.Clear() na recarga faz a ListBox gravar null em SelectedFolder antes de OnFoldersReloaded.
+    private Guid? _lastSelectedFolderId;
+
+    partial void OnSelectedFolderChanged(FavoriteFolderItemViewModel? value)
+    {
+        if (value is not null) _lastSelectedFolderId = value.Id;
+    }
+
     /// <inheritdoc />
     protected override void OnFoldersReloaded()
     {
         // Preserve current folder selection if possible after reload
-        var previousId = SelectedFolder?.Id;
+        var previousId = SelectedFolder?.Id ?? _lastSelectedFolderId;
         SelectedFolder = FavoriteFolders.FirstOrDefault(f => f.Id == previousId) ?? FavoriteFolders.FirstOrDefault();
     }
 

@@ -3,6 +3,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Input;
+using System.Windows.Interop;
 using System.Windows.Media;
 using System.Windows.Threading;
 using Microsoft.Extensions.DependencyInjection;
@@ -13,6 +14,7 @@ using QuickDock.Core.Interfaces;
 using QuickDock.Core.Layout;
 using QuickDock.Core.Models;
 using QuickDock.Infrastructure.Services;
+using QuickDock.Infrastructure.Win32;
 
 namespace QuickDock.App.Views;
 
@@ -80,7 +82,7 @@ public partial class DockWindow : Window
         if (alwaysOnTop)
         {
             _topmost ??= new TopmostBehavior(this);
-            _topmost.Reassert();
+            _topmost.SetCollapsed(_vm.IsCollapsed);
         }
         else
         {
@@ -131,13 +133,28 @@ public partial class DockWindow : Window
         }
     }
 
-    private async void OnBarMouseLeftButtonDown(object sender, MouseButtonEventArgs e)
+    private void OnBarMouseLeftButtonDown(object sender, MouseButtonEventArgs e)
     {
-        if (_vm.IsLocked || e.ButtonState != MouseButtonState.Pressed)
+        // Um clique dentro de um popup também sobe até a barra: só a própria barra move o dock.
+        if (_vm.IsLocked || e.ButtonState != MouseButtonState.Pressed
+            || e.OriginalSource is not Visual source || !Bar.IsAncestorOf(source))
             return;
 
         DragMove();
-        await _vm.SavePlacementCommand.ExecuteAsync(null);
+    }
+
+    protected override void OnSourceInitialized(EventArgs e)
+    {
+        base.OnSourceInitialized(e);
+        HwndSource.FromHwnd(new WindowInteropHelper(this).Handle).AddHook(OnWindowMessage);
+    }
+
+    /// <summary>Fim de um arrastar (DragMove) ou de um redimensionamento: grava posição e tamanho.</summary>
+    private IntPtr OnWindowMessage(IntPtr hwnd, int msg, IntPtr wParam, IntPtr lParam, ref bool handled)
+    {
+        if (msg == NativeMethods.WM_EXITSIZEMOVE)
+            _ = _vm.SavePlacementCommand.ExecuteAsync(null);
+        return IntPtr.Zero;
     }
 
     // ==================== Pílula e ocultar automático ====================
@@ -151,9 +168,10 @@ public partial class DockWindow : Window
             await _vm.ExpandDockCommand.ExecuteAsync(null);
     }
 
-    private void OnWindowMouseEnter(object sender, MouseEventArgs e) => _autoHideTimer.Stop();
+    // Na barra, não na janela: ao expandir, a janela sai de baixo do ponteiro que estava na pílula.
+    private void OnBarMouseEnter(object sender, MouseEventArgs e) => _autoHideTimer.Stop();
 
-    private void OnWindowMouseLeave(object sender, MouseEventArgs e)
+    private void OnBarMouseLeave(object sender, MouseEventArgs e)
     {
         var general = _settings.CurrentConfiguration.General;
         if (!general.AutoHide || _vm.IsCollapsed)
