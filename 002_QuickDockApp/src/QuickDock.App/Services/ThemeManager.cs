@@ -87,9 +87,10 @@ public sealed class ThemeManager : IDisposable
             _appliedIsLight = isLight;
             _appliedAccent = accent;
             ApplyCount++;
-        }
 
-        _applier.Apply(isLight, AccentPalette.Derive(accent, isLight));
+            // Ainda sob o lock: os pedidos chegam ao applier na ordem em que foram registrados.
+            _applier.Apply(isLight, AccentPalette.Derive(accent, isLight));
+        }
     }
 
     private static string HexNormalize(string hex) => HexColor.Normalize(hex);

@@ -32,6 +32,8 @@ public sealed class WpfThemeApplier : IThemeApplier
     private static bool s_isLight;
     // Janelas carregadas depois da troca ganham a barra da cor vigente.
     private static bool s_titleBarHandlerRegistered;
+    // Pedido mais recente; um enviado ao dispatcher que ficou para trás não é aplicado.
+    private int _version;
 
     public void Apply(bool isLight, AccentColors? accent)
     {
@@ -39,10 +41,15 @@ public sealed class WpfThemeApplier : IThemeApplier
         if (app is null)
             return;
 
+        var version = Interlocked.Increment(ref _version);
         if (app.Dispatcher.CheckAccess())
             ApplyCore(app, isLight, accent);
         else
-            app.Dispatcher.InvokeAsync(() => ApplyCore(app, isLight, accent));
+            app.Dispatcher.InvokeAsync(() =>
+            {
+                if (version == Volatile.Read(ref _version))
+                    ApplyCore(app, isLight, accent);
+            });
     }
 
     private static void ApplyCore(Application app, bool isLight, AccentColors? accent)

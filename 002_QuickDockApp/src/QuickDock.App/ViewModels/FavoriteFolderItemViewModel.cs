@@ -69,7 +69,7 @@ public partial class FavoriteFolderItemViewModel : ObservableObject
         _source = item;
 
         _id = item.Id;
-        _name = string.IsNullOrWhiteSpace(item.Name) ? System.IO.Path.GetFileName(item.Path) : item.Name;
+        _name = string.IsNullOrWhiteSpace(item.Name) ? DeriveDefaultName(item.Path) : item.Name;
         _path = item.Path;
         _order = item.Order;
         _isDefault = item.IsDefault;
