@@ -265,6 +265,8 @@ public class FolderMenuService : IFolderMenuService
                 throw new KeyNotFoundException($"Pasta favorita com ID {item.Id} não encontrada.");
             }
 
+            var folderSnapshot = _favoriteFolders.ToList();
+            var previousDefaultPath = _defaultFolderPath;
             if (item.IsDefault)
             {
                 for (var i = 0; i < _favoriteFolders.Count; i++)
@@ -282,7 +284,6 @@ public class FolderMenuService : IFolderMenuService
                 ColorHex = HexColor.Normalize(item.ColorHex),
                 GroupId = ResolveGroupId(item.GroupId),
             };
-            var previous = _favoriteFolders[index];
             _favoriteFolders[index] = sanitized;
 
             try
@@ -291,7 +292,10 @@ public class FolderMenuService : IFolderMenuService
             }
             catch
             {
-                _favoriteFolders[index] = previous;
+                // Volta também as marcas de padrão das outras pastas e o caminho padrão.
+                _favoriteFolders.Clear();
+                _favoriteFolders.AddRange(folderSnapshot);
+                _defaultFolderPath = previousDefaultPath;
                 throw;
             }
             NotifyFoldersChanged();
@@ -435,6 +439,8 @@ public class FolderMenuService : IFolderMenuService
         try
         {
             var idList = orderedIds.ToList();
+            // Pastas ausentes da lista vão para o fim, na ordem atual, sem colidir com as novas posições.
+            idList.AddRange(_favoriteFolders.OrderBy(f => f.Order).Select(f => f.Id).Where(id => !idList.Contains(id)).ToList());
             for (var i = 0; i < idList.Count; i++)
             {
                 var targetId = idList[i];

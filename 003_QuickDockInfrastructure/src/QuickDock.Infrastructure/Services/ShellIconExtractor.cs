@@ -118,7 +118,7 @@ public class ShellIconExtractor : IIconExtractionService
         if (string.IsNullOrWhiteSpace(targetPath))
             return;
 
-        var expandedPath = Environment.ExpandEnvironmentVariables(targetPath.Trim());
+        var expandedPath = ResolvePath(targetPath);
         var keysToRemove = _pathCache.Keys
             .Where(k => k.StartsWith(expandedPath, StringComparison.OrdinalIgnoreCase))
             .ToList();
@@ -126,6 +126,14 @@ public class ShellIconExtractor : IIconExtractionService
         foreach (var key in keysToRemove)
         {
             _pathCache.TryRemove(key, out _);
+        }
+
+        // O arquivo em disco de cada tamanho também sai; senão seria devolvido de novo.
+        foreach (var size in Enum.GetValues<IconSizeOption>())
+        {
+            var pixelSize = GetPixelSize(size);
+            var diskCachePath = Path.Combine(_cacheDirectory, $"{ComputeHash($"{expandedPath}_{pixelSize}")}_{pixelSize}.png");
+            try { System.IO.File.Delete(diskCachePath); } catch { }
         }
     }
 

@@ -141,8 +141,7 @@ public class ShortcutService : IShortcutService
                 preparedItem = preparedItem with { IconPath = cachedIconPath };
             }
 
-            _shortcuts.Add(preparedItem);
-            await SaveDocumentAsync(cancellationToken);
+            await PersistAsync(() => _shortcuts.Add(preparedItem), cancellationToken);
             NotifyShortcutsChanged();
             return preparedItem;
         }
@@ -206,15 +205,17 @@ public class ShortcutService : IShortcutService
         await _lock.WaitAsync(cancellationToken);
         try
         {
-            int removed = _shortcuts.RemoveAll(s => s.Id == id);
+            int removed = _shortcuts.Count(s => s.Id == id);
             if (removed > 0)
             {
-                for (int i = 0; i < _shortcuts.Count; i++)
+                await PersistAsync(() =>
                 {
-                    _shortcuts[i] = _shortcuts[i] with { Order = i };
-                }
-
-                await SaveDocumentAsync(cancellationToken);
+                    _shortcuts.RemoveAll(s => s.Id == id);
+                    for (int i = 0; i < _shortcuts.Count; i++)
+                    {
+                        _shortcuts[i] = _shortcuts[i] with { Order = i };
+                    }
+                }, cancellationToken);
                 NotifyShortcutsChanged();
                 return true;
             }
@@ -248,8 +249,7 @@ public class ShortcutService : IShortcutService
                 DateAddedUtc = DateTime.UtcNow,
             };
 
-            _shortcuts.Add(duplicate);
-            await SaveDocumentAsync(cancellationToken);
+            await PersistAsync(() => _shortcuts.Add(duplicate), cancellationToken);
             NotifyShortcutsChanged();
             return duplicate;
         }
@@ -269,6 +269,8 @@ public class ShortcutService : IShortcutService
         try
         {
             var idList = orderedIds.ToList();
+            // Atalhos ausentes da lista vão para o fim, na ordem atual, sem colidir com as novas posições.
+            idList.AddRange(_shortcuts.OrderBy(s => s.Order).Select(s => s.Id).Where(id => !idList.Contains(id)).ToList());
             for (int i = 0; i < idList.Count; i++)
             {
                 Guid id = idList[i];
@@ -421,6 +423,8 @@ public class ShortcutService : IShortcutService
         try
         {
             var idList = orderedIds.ToList();
+            // Grupos ausentes da lista vão para o fim, na ordem atual, sem colidir com as novas posições.
+            idList.AddRange(_groups.OrderBy(g => g.Order).Select(g => g.Id).Where(id => !idList.Contains(id)).ToList());
             await PersistAsync(() =>
             {
                 for (int i = 0; i < idList.Count; i++)
