@@ -7,7 +7,7 @@ namespace QuickDock.App.Converters;
 
 /// <summary>
 /// Resolve a cor ou o nome de um grupo a partir do seu <see cref="Guid"/> numa coleção de
-/// grupos (Manut.QD-D.v2). <c>values[0]</c> é o id do grupo e <c>values[1]</c> a coleção;
+/// grupos. <c>values[0]</c> é o id do grupo e <c>values[1]</c> a coleção;
 /// com o parâmetro <c>"color"</c> devolve o pincel da cor, senão o nome.
 /// </summary>
 public sealed class GroupLookupConverter : IMultiValueConverter

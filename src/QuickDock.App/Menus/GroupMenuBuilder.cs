@@ -12,7 +12,7 @@ namespace QuickDock.App.Menus;
 public readonly record struct GroupMenuEntry(Guid Id, string Name, string ColorHex);
 
 /// <summary>
-/// Manut.QD-D.v2: itens e submenus compartilháveis entre o toolbar do item do dock e o
+/// Itens e submenus compartilháveis entre o toolbar do item do dock e o
 /// <c>ContextMenu</c> do cabeçalho do grupo. Mantém "mover-para-grupo" e "cor" idênticos
 /// nas duas superfícies.
 /// </summary>
@@ -29,7 +29,7 @@ public static class GroupMenuBuilder
     public const string RenameGroupHeader = "Renomear grupo...";
     public const string DeleteGroupHeader = "Excluir grupo";
 
-    /// <summary>Tooltip obrigatória do excluir grupo (contrato Manut R1).</summary>
+    /// <summary>Tooltip obrigatória do excluir grupo.</summary>
     public const string DeleteGroupToolTip = "Os atalhos e pastas NAO são excluídos: eles apenas ficam sem grupo.";
 
     /// <summary>Cinza neutro — bola do "Sem cor".</summary>
@@ -56,13 +56,13 @@ public static class GroupMenuBuilder
             [NeutralHex] = "Cinza",
         };
 
-    /// <summary>Paleta fechada (mesma exposta pelos ViewModels e pelo <c>CreateGroupDialog</c>).</summary>
+    /// <summary>Paleta fechada (a mesma <see cref="ColorPalette"/> dos ViewModels).</summary>
     public static IReadOnlyList<string> Palette => ColorPalette.Colors;
 
     public static string ColorName(string? hex)
         => hex is not null && Names.TryGetValue(hex, out var name) ? name : (hex ?? NoColorHeader);
 
-    /// <summary>Faixa de cor (ADR-QD-V5-02) num <c>Ellipse</c> para uso como <c>MenuItem.Icon</c>.</summary>
+    /// <summary>Faixa de cor num <c>Ellipse</c> para uso como <c>MenuItem.Icon</c>.</summary>
     public static UIElement CreateDot(string? hex)
     {
         var dot = new System.Windows.Shapes.Ellipse { Width = 10, Height = 10 };
@@ -140,7 +140,7 @@ public static class GroupMenuBuilder
     }
 
     /// <summary>
-    /// Itens de "Mover para o grupo..." (Manut.QD-D.v2). <paramref name="groups"/> é a lista de grupos
+    /// Itens de "Mover para o grupo...". <paramref name="groups"/> é a lista de grupos
     /// existentes em ordem de exibição; <paramref name="onNewGroup"/> dispara o prompt inline de
     /// criação. <paramref name="currentGroupId"/> marca o grupo atual com "(atual)" em negrito.
     /// </summary>
@@ -223,7 +223,7 @@ public static class GroupMenuBuilder
 
     /// <summary>
     /// Monta um <see cref="ContextMenu"/> com os itens informados, isolando a fiação entre
-    /// janelas (ADR-QD-V5-08: o menu é montado em tempo de execução).
+    /// janelas (o menu é montado em tempo de execução).
     /// </summary>
     public static ContextMenu CreateContextMenu(
         UIElement placementTarget,

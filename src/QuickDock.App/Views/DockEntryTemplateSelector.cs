@@ -5,7 +5,7 @@ using QuickDock.App.ViewModels;
 namespace QuickDock.App.Views;
 
 /// <summary>
-/// Entrega o template de cada entrada do DockStack conforme seu tipo concreto.
+/// Entrega o template de cada entrada de DockEntries conforme seu tipo concreto.
 /// <see cref="ShortcutGroupViewModel"/> deriva de <see cref="ShortcutItemViewModel"/>,
 /// por isso o grupo e tratado primeiro: senao ele receberia o template de atalho.
 /// </summary>

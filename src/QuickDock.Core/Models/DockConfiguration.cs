@@ -1,7 +1,7 @@
 namespace QuickDock.Core.Models;
 
 /// <summary>
-/// Complete dock configuration - persisted to dock.json.
+/// Complete dock configuration - persisted to settings.json.
 /// </summary>
 public record DockConfiguration
 {

@@ -1,7 +1,7 @@
 namespace QuickDock.Core.Models;
 
 /// <summary>
-/// Global hotkey configuration stored in dock.json.
+/// Global hotkey configuration stored in settings.json.
 /// </summary>
 public record HotkeySettings
 {
