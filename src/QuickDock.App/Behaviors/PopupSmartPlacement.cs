@@ -65,14 +65,14 @@ public static class PopupSmartPlacement
         var left = new Point(targetOrigin.X - popupSize.Width - Gap, right.Y);
 
         // The horizontal side with more room is tried first; every side is still scored.
-        var optimal = spaceRight >= spaceLeft
+        var horizontal = spaceRight >= spaceLeft
             ? new[] { (right, PopupPrimaryAxis.Horizontal), (left, PopupPrimaryAxis.Horizontal) }
             : new[] { (left, PopupPrimaryAxis.Horizontal), (right, PopupPrimaryAxis.Horizontal) };
 
         var vertical = new[] { (above, PopupPrimaryAxis.Vertical), (below, PopupPrimaryAxis.Vertical) };
         var candidates = (sideDock
-                ? optimal.Concat(vertical)
-                : vertical.Concat(optimal))
+                ? horizontal.Concat(vertical)
+                : vertical.Concat(horizontal))
             .ToList();
 
         var chosen = candidates[0];

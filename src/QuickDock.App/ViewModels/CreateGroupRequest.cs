@@ -3,7 +3,7 @@ using System;
 namespace QuickDock.App.ViewModels;
 
 /// <summary>
-/// Параметры создания новой группы на доске.
+/// Parâmetros para criar um grupo novo no dock.
 /// </summary>
 public sealed record CreateGroupRequest(
     string Name,

@@ -737,7 +737,7 @@ public partial class DockViewModel : FolderOrganizationViewModelBase
     {
         try
         {
-            var dialog = new Microsoft.Win32.OpenFolderDialog
+            var dialog = new OpenFolderDialog
             {
                 Title = "Selecionar Pasta para Adicionar aos Favoritos",
                 Multiselect = false

@@ -128,7 +128,7 @@ public partial class ShortcutItemViewModel : ObservableObject, IDockEntry
         }
     }
 
-    private async System.Threading.Tasks.Task LoadIconAsync()
+    private async Task LoadIconAsync()
     {
         if (_iconExtractor == null || string.IsNullOrWhiteSpace(TargetPath)) return;
 

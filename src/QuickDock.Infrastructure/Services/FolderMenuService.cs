@@ -882,7 +882,7 @@ public class FolderMenuService : IFolderMenuService
         var trimmed = GroupRules.NormalizeName(name);
         if (trimmed is not null && trimmed.Length > 60)
         {
-            throw new ArgumentException($"O nome do grupo não pode exceder {60} caracteres.", nameof(name));
+            throw new ArgumentException("O nome do grupo não pode exceder 60 caracteres.", nameof(name));
         }
 
         return trimmed;

@@ -33,7 +33,7 @@ public static class HotkeyParser
             return false;
         }
 
-        foreach (var rawModifier in settings.Modifiers ?? new System.Collections.Generic.List<string>())
+        foreach (var rawModifier in settings.Modifiers ?? new List<string>())
         {
             var flag = ParseModifier(rawModifier);
             if (flag == 0u)
@@ -73,8 +73,8 @@ public static class HotkeyParser
     {
         if (settings is null) return string.Empty;
 
-        var parts = new System.Collections.Generic.List<string>();
-        foreach (var rawModifier in settings.Modifiers ?? new System.Collections.Generic.List<string>())
+        var parts = new List<string>();
+        foreach (var rawModifier in settings.Modifiers ?? new List<string>())
         {
             parts.Add(ParseModifier(rawModifier) switch
             {

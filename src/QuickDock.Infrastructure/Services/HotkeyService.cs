@@ -68,7 +68,7 @@ public sealed class HotkeyService : IHotkeyService, IDisposable
     }
 
     /// <summary>
-    /// Registra usando o HWND da primary window — recebe WM_HOTKEY direto no WndProc da primary window.
+    /// Registra usando o HWND da janela principal — recebe WM_HOTKEY direto no WndProc dela.
     /// </summary>
     public bool Register(IntPtr windowHandle, HotkeySettings settings, Action onHotkeyPressed)
     {

@@ -16,14 +16,14 @@ namespace QuickDock.Infrastructure.Services;
 public class ShellIconExtractor : IIconExtractionService
 {
     private readonly string _cacheDirectory;
-    private readonly System.Collections.Concurrent.ConcurrentDictionary<string, string> _pathCache = new(StringComparer.OrdinalIgnoreCase);
+    private readonly ConcurrentDictionary<string, string> _pathCache = new(StringComparer.OrdinalIgnoreCase);
 
     public ShellIconExtractor(string? cacheDirectory = null)
     {
         _cacheDirectory = cacheDirectory ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "QuickDock", "Icons");
-        if (!System.IO.Directory.Exists(_cacheDirectory))
+        if (!Directory.Exists(_cacheDirectory))
         {
-            System.IO.Directory.CreateDirectory(_cacheDirectory);
+            Directory.CreateDirectory(_cacheDirectory);
         }
     }
 
@@ -37,7 +37,7 @@ public class ShellIconExtractor : IIconExtractionService
         var pixelSize = GetPixelSize(size);
         
         var cacheKey = $"{expandedPath}_{pixelSize}";
-        if (_pathCache.TryGetValue(cacheKey, out var cachedPath) && System.IO.File.Exists(cachedPath))
+        if (_pathCache.TryGetValue(cacheKey, out var cachedPath) && File.Exists(cachedPath))
         {
             return cachedPath;
         }
@@ -45,7 +45,7 @@ public class ShellIconExtractor : IIconExtractionService
         var hash = ComputeHash(cacheKey);
         var diskCachePath = Path.Combine(_cacheDirectory, $"{hash}_{pixelSize}.png");
         
-        if (System.IO.File.Exists(diskCachePath))
+        if (File.Exists(diskCachePath))
         {
             _pathCache[cacheKey] = diskCachePath;
             return diskCachePath;
@@ -55,7 +55,7 @@ public class ShellIconExtractor : IIconExtractionService
         if (bytes == null || bytes.Length == 0)
             return null;
             
-        await System.IO.File.WriteAllBytesAsync(diskCachePath, bytes, cancellationToken);
+        await File.WriteAllBytesAsync(diskCachePath, bytes, cancellationToken);
         _pathCache[cacheKey] = diskCachePath;
         
         return diskCachePath;
@@ -104,7 +104,7 @@ public class ShellIconExtractor : IIconExtractionService
     public async Task<string?> GetOrCreateCachedIconAsync(ShortcutItem item, IconSizeOption size = IconSizeOption.Medium, CancellationToken cancellationToken = default)
     {
         // Se o atalho possuir um ícone personalizado configurado, utiliza-o com prioridade no cache
-        if (!string.IsNullOrWhiteSpace(item.CustomIconPath) && System.IO.File.Exists(Environment.ExpandEnvironmentVariables(item.CustomIconPath)))
+        if (!string.IsNullOrWhiteSpace(item.CustomIconPath) && File.Exists(Environment.ExpandEnvironmentVariables(item.CustomIconPath)))
         {
             return await ExtractIconPathAsync(item.CustomIconPath, size, cancellationToken);
         }
@@ -133,7 +133,7 @@ public class ShellIconExtractor : IIconExtractionService
         {
             var pixelSize = GetPixelSize(size);
             var diskCachePath = Path.Combine(_cacheDirectory, $"{ComputeHash($"{expandedPath}_{pixelSize}")}_{pixelSize}.png");
-            try { System.IO.File.Delete(diskCachePath); } catch { }
+            try { File.Delete(diskCachePath); } catch { }
         }
     }
 
@@ -143,11 +143,11 @@ public class ShellIconExtractor : IIconExtractionService
         _pathCache.Clear();
         try
         {
-            if (System.IO.Directory.Exists(_cacheDirectory))
+            if (Directory.Exists(_cacheDirectory))
             {
-                foreach (var file in System.IO.Directory.GetFiles(_cacheDirectory, "*.png"))
+                foreach (var file in Directory.GetFiles(_cacheDirectory, "*.png"))
                 {
-                    try { System.IO.File.Delete(file); } catch { }
+                    try { File.Delete(file); } catch { }
                 }
             }
         }
@@ -166,7 +166,7 @@ public class ShellIconExtractor : IIconExtractionService
         var expandedPath = Environment.ExpandEnvironmentVariables(targetPath.Trim().Trim('"'));
 
         // Se o arquivo ou pasta existe diretamente, retorna
-        if (System.IO.File.Exists(expandedPath) || System.IO.Directory.Exists(expandedPath))
+        if (File.Exists(expandedPath) || Directory.Exists(expandedPath))
             return expandedPath;
 
         // Resolve nomes simples como "powershell.exe", "notepad.exe", "explorer.exe", "cmd.exe"
@@ -181,19 +181,19 @@ public class ShellIconExtractor : IIconExtractionService
         // 1. Diretório do Windows (C:\Windows)
         var systemDir = Environment.GetFolderPath(Environment.SpecialFolder.System); // C:\Windows\System32
         var windowsDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Windows), fileName);
-        if (System.IO.File.Exists(windowsDir))
+        if (File.Exists(windowsDir))
             return windowsDir;
 
         // 2. System32
         var sys32Path = Path.Combine(systemDir, fileName);
-        if (System.IO.File.Exists(sys32Path))
+        if (File.Exists(sys32Path))
             return sys32Path;
 
         // 3. Caso específico PowerShell
         if (fileName.Equals("powershell.exe", StringComparison.OrdinalIgnoreCase))
         {
             var psPath = Path.Combine(systemDir, "WindowsPowerShell\\v1.0\\powershell.exe");
-            if (System.IO.File.Exists(psPath))
+            if (File.Exists(psPath))
                 return psPath;
         }
 
@@ -207,10 +207,10 @@ public class ShellIconExtractor : IIconExtractionService
                 try
                 {
                     var cleanP = Environment.ExpandEnvironmentVariables(p.Trim('"'));
-                    if (System.IO.Directory.Exists(cleanP))
+                    if (Directory.Exists(cleanP))
                     {
                         var testPath = Path.Combine(cleanP, fileName);
-                        if (System.IO.File.Exists(testPath))
+                        if (File.Exists(testPath))
                             return testPath;
                     }
                 }
@@ -228,7 +228,7 @@ public class ShellIconExtractor : IIconExtractionService
             flags |= NativeMethods.SHGFI_SMALLICON;
 
         // 1. Se é arquivo executável, dll ou ícone, tenta extrair com alta qualidade e redimensionamento nativo do Windows
-        if (System.IO.File.Exists(path))
+        if (File.Exists(path))
         {
             if (path.EndsWith(".exe", StringComparison.OrdinalIgnoreCase) ||
                 path.EndsWith(".dll", StringComparison.OrdinalIgnoreCase) ||
@@ -250,7 +250,7 @@ public class ShellIconExtractor : IIconExtractionService
             return shinfo.hIcon;
 
         // 3. Fallback para diretórios e pastas (SHGetFileInfoW com FILE_ATTRIBUTE_DIRECTORY)
-        if (System.IO.Directory.Exists(path))
+        if (Directory.Exists(path))
         {
             shinfo = new NativeMethods.SHFILEINFOW();
             result = NativeMethods.SHGetFileInfoW(path, NativeMethods.FILE_ATTRIBUTE_DIRECTORY, ref shinfo, shInfoSize, flags | NativeMethods.SHGFI_USEFILEATTRIBUTES);

@@ -23,9 +23,9 @@ public class ShortcutService : IShortcutService
     private readonly SemaphoreSlim _lock = new(1, 1);
     private bool _initialized;
 
-    public event System.EventHandler? ShortcutsChanged;
+    public event EventHandler? ShortcutsChanged;
 
-    public void NotifyShortcutsChanged() => ShortcutsChanged?.Invoke(this, System.EventArgs.Empty);
+    public void NotifyShortcutsChanged() => ShortcutsChanged?.Invoke(this, EventArgs.Empty);
 
     public ShortcutService(JsonSettingsRepository repository, IIconExtractionService? iconExtractor = null)
     {
@@ -603,7 +603,7 @@ public class ShortcutService : IShortcutService
                 return false;
             }
 
-            if (groupId is { } target && ResolveGroupId(target) is not { } validated)
+            if (groupId is { } target && ResolveGroupId(target) is null)
             {
                 return false;
             }
@@ -694,7 +694,7 @@ public class ShortcutService : IShortcutService
     /// restaura o estado em memória a partir do snapshot e propaga a exceção.
     /// Sem isso, a UI mostra mudanças que vão sumir no próximo restart.
     /// </summary>
-    private async Task PersistAsync(System.Action mutate, CancellationToken cancellationToken)
+    private async Task PersistAsync(Action mutate, CancellationToken cancellationToken)
     {
         List<ShortcutItem> shortcutSnapshot = _shortcuts.ToList();
         List<ShortcutGroup> groupSnapshot = _groups.ToList();
@@ -736,7 +736,7 @@ public class ShortcutService : IShortcutService
         string? trimmed = GroupRules.NormalizeName(name);
         if (trimmed is { Length: > 60 })
         {
-            throw new System.ArgumentException("O nome do grupo não pode exceder 60 caracteres.", nameof(name));
+            throw new ArgumentException("O nome do grupo não pode exceder 60 caracteres.", nameof(name));
         }
 
         return trimmed;

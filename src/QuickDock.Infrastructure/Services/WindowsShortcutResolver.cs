@@ -49,7 +49,7 @@ public class WindowsShortcutResolver : IShortcutResolver
 
                     if (link is IShellLinkW shellLinkW)
                     {
-                        var sb = new StringBuilder(1024); shellLinkW.GetPath(sb, sb.Capacity, IntPtr.Zero, 6);
+                        var sb = new StringBuilder(1024); shellLinkW.GetPath(sb, sb.Capacity, IntPtr.Zero, SlgpRawPath | SlgpUncPriority);
                         var args = new StringBuilder(2048); shellLinkW.GetArguments(args, args.Capacity);
                         var startIn = new StringBuilder(1024); shellLinkW.GetWorkingDirectory(startIn, startIn.Capacity);
                         var desc = new StringBuilder(1024); shellLinkW.GetDescription(desc, desc.Capacity);
